@@ -50,7 +50,7 @@ namespace BulkAddSenders
                         // A line is skipped as a header only if all three columns match the header
                         // names. A line with fewer than three fields throws IndexOutOfRange here
                         // and ends the run before the report is saved.
-                        if (!arr[0].Equals("Firstname") && !arr[1].Equals("Lastname") && !arr[2].Equals("Email"))
+                        if (!(arr[0].Equals("Firstname") && arr[1].Equals("Lastname") && arr[2].Equals("Email")))
                         {
                             Console.WriteLine("==========================================================");
                             Console.WriteLine("Inviting Sender: " + arr[0] + " " + arr[1] + " : " + arr[2]);
@@ -266,10 +266,7 @@ namespace BulkAddSenders
 
                     // Requests a 100-item window: from=1 gives to=100.
                     var response = httpClient.GetAsync(new Uri(checkAccount.ApiUrl + "/api/account/senders?search=" + Uri.EscapeDataString(senderEmail) + "&from=" + from + "&to=" + (from + 99))).Result;
-                    // Advancing by 99 makes each next window start on the previous one's last
-                    // item, so one entry per page is fetched twice. totalRead still advances by
-                    // the number of results returned.
-                    from = from + 99;
+                    from = from + 100;
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         var responseObject = JObject.Parse(response.Content.ReadAsStringAsync().Result);

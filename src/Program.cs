@@ -144,8 +144,7 @@ namespace BulkAddSenders
             }
 
             Console.Write("Enter the location of your csv file: ");
-            // The path is lowercased, which matters only on a case-sensitive file system.
-            csv = Console.ReadLine().ToLower().Trim();
+            csv = Console.ReadLine().Trim();
             try
             {
                 // Exceptions from the run, such as a missing CSV or a malformed line, are printed

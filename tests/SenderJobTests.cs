@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using OfficeOpenXml;
+using Silanis.ESL.SDK;
 using Stubs;
 using Xunit;
 
@@ -82,7 +83,7 @@ namespace BulkAddSenders.Tests
         [Fact]
         public void InteractiveRunInvitesUpdatesAndReports()
         {
-            var csv = WriteCsv("senders.csv", "Firstname,Lastname,Email\n"
+            var csv = WriteCsv("Senders.csv", "Firstname,Lastname,Email\n"
                 + "Ann,Smith,ann@example.com,Bob,Jones,bob@example.com\n"
                 + "Anna,Smith,ANN@example.com\n");
             Console.SetIn(new StringReader(string.Join("\n",
@@ -118,6 +119,28 @@ namespace BulkAddSenders.Tests
             Assert.Equal("FAILED", cells[1, 4].Value);
             Assert.Contains("is not valid", (string)cells[1, 5].Value);
             Assert.Equal("INVITED", (string)Assert.Single(server.Senders)["status"]);
+        }
+
+        [Fact]
+        public void OnlyTheWholeHeaderLineIsSkipped()
+        {
+            var csv = WriteCsv("mixed.csv", "Firstname,Lastname,Email\nAnn,Lastname,ann@example.com\n");
+
+            new AddSendersService().AddSenders(KeyAccount(), true, csv, "Acme");
+
+            Assert.Equal("ann@example.com", (string)Assert.Single(server.Senders)["email"]);
+            Assert.Equal("Lastname", Report()[1, 2].Value);
+        }
+
+        [Fact]
+        public void LookupReadsPastTheFirstWindows()
+        {
+            var service = new AddSendersService();
+            for (int i = 1; i < 200; i++)
+                service.InviteUser(KeyAccount(), AccountMemberBuilder.NewAccountMember("x" + i + ".ann@example.com").WithStatus(SenderStatus.INVITED).Build());
+            service.InviteUser(KeyAccount(), AccountMemberBuilder.NewAccountMember("ann@example.com").WithStatus(SenderStatus.INVITED).Build());
+
+            Assert.Equal((string)server.Senders[199]["id"], service.GetSenderIdByEmail(KeyAccount(), "ann@example.com"));
         }
 
         [Fact]
