@@ -136,11 +136,12 @@ namespace BulkAddSenders.Tests
         public void LookupReadsPastTheFirstWindows()
         {
             var service = new AddSendersService();
+            var account = KeyAccount();
             for (int i = 1; i < 200; i++)
-                service.InviteUser(KeyAccount(), AccountMemberBuilder.NewAccountMember("x" + i + ".ann@example.com").WithStatus(SenderStatus.INVITED).Build());
-            service.InviteUser(KeyAccount(), AccountMemberBuilder.NewAccountMember("ann@example.com").WithStatus(SenderStatus.INVITED).Build());
+                service.InviteUser(account, AccountMemberBuilder.NewAccountMember("x" + i + ".ann@example.com").WithStatus(SenderStatus.INVITED).Build());
+            service.InviteUser(account, AccountMemberBuilder.NewAccountMember("ann@example.com").WithStatus(SenderStatus.INVITED).Build());
 
-            Assert.Equal((string)server.Senders[199]["id"], service.GetSenderIdByEmail(KeyAccount(), "ann@example.com"));
+            Assert.Equal((string)server.Senders[199]["id"], service.GetSenderIdByEmail(account, "ann@example.com"));
         }
 
         [Fact]
