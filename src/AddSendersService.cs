@@ -48,16 +48,16 @@ namespace BulkAddSenders
                     {
                         var arr = fs.ReadLine().Split(',');
                         // A line is skipped as a header only if all three columns match the header
-                        // names. A line with fewer than three fields throws IndexOutOfRange here
-                        // and ends the run before the report is saved.
-                        if (!(arr[0].Equals("Firstname") && arr[1].Equals("Lastname") && arr[2].Equals("Email")))
+                        // names. A line with fewer than three fields, such as a blank one, is skipped too.
+                        if (arr.Length > 2 && !(arr[0].Equals("Firstname") && arr[1].Equals("Lastname") && arr[2].Equals("Email")))
                         {
                             Console.WriteLine("==========================================================");
                             Console.WriteLine("Inviting Sender: " + arr[0] + " " + arr[1] + " : " + arr[2]);
                             // Each line may hold several people in groups of three fields. For
                             // example, 6 fields are read as two senders at 0..2 and 3..5. The
-                            // console banner above shows only the first group.
-                            for (int i = 0; i < arr.Count(); i += 3)
+                            // console banner above shows only the first group. A trailing group of
+                            // fewer than three fields, such as one from a trailing comma, is skipped.
+                            for (int i = 0; i + 2 < arr.Count(); i += 3)
                             {
                                 // Reset for every sender, so a failure message never carries over
                                 // to the next person.

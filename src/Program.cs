@@ -147,7 +147,7 @@ namespace BulkAddSenders
             csv = Console.ReadLine().Trim();
             try
             {
-                // Exceptions from the run, such as a missing CSV or a malformed line, are printed
+                // Exceptions from the run, such as a missing CSV, are printed
                 // and the program ends without the exit prompt.
                 new AddSendersService().AddSenders(checkAccount, isActive, csv, company);
                 Console.WriteLine("");

@@ -84,7 +84,7 @@ namespace BulkAddSenders.Tests
         public void InteractiveRunInvitesUpdatesAndReports()
         {
             var csv = WriteCsv("Senders.csv", "Firstname,Lastname,Email\n"
-                + "Ann,Smith,ann@example.com,Bob,Jones,bob@example.com\n"
+                + "Ann,Smith,ann@example.com,Bob,Jones,bob@example.com,\n\n"
                 + "Anna,Smith,ANN@example.com\n");
             Console.SetIn(new StringReader(string.Join("\n",
                 "1", "wrong", "9", url, "1", Key, "9", url, "Acme", "yes", csv, "")));
