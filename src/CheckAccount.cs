@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace BulkAddSenders
@@ -41,12 +42,12 @@ namespace BulkAddSenders
             }
             else
             {
-                // Built by plain concatenation, so a quote or backslash in the email or password
-                // makes the JSON invalid and the login fails.
+                // The email and password are written as escaped JSON strings, so a quote or
+                // backslash in them keeps the body valid.
                 var payload = new StringBuilder();
                 payload.AppendLine("      {");
-                payload.AppendLine("         \"email\" : \"" + Username + "\",");
-                payload.AppendLine("         \"password\" : \"" + Password + "\"");
+                payload.AppendLine("         \"email\" : " + JsonConvert.ToString(Username) + ",");
+                payload.AppendLine("         \"password\" : " + JsonConvert.ToString(Password));
                 payload.AppendLine("      }");
 
                 var stringContent = new StringContent(payload.ToString(), Encoding.UTF8, "application/json");

@@ -18,7 +18,7 @@ namespace BulkAddSenders.Tests
     {
         private const string Key = "test-key";
         private const string Email = "admin@example.com";
-        private const string Password = "s3cret";
+        private const string Password = "s3\"cr\\et";
 
         private readonly SigningServer server;
         private readonly string url;
