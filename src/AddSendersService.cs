@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
 using Silanis.ESL.SDK;
@@ -171,10 +172,10 @@ namespace BulkAddSenders
                 //payload content
                 var payload = new StringBuilder();
                 payload.AppendLine("      {");
-                payload.AppendLine("         \"email\" : \"" + invitee.Email + "\",");
-                payload.AppendLine("         \"firstName\" : \"" + invitee.FirstName + "\",");
-                payload.AppendLine("         \"lastName\" : \"" + invitee.LastName + "\",");
-                payload.AppendLine("         \"company\" : \"" + invitee.Company + "\",");
+                payload.AppendLine("         \"email\" : " + JsonConvert.ToString(invitee.Email) + ",");
+                payload.AppendLine("         \"firstName\" : " + JsonConvert.ToString(invitee.FirstName) + ",");
+                payload.AppendLine("         \"lastName\" : " + JsonConvert.ToString(invitee.LastName) + ",");
+                payload.AppendLine("         \"company\" : " + JsonConvert.ToString(invitee.Company) + ",");
                 payload.AppendLine("         \"title\" : \"" + invitee.Title + "\",");
                 // Status is sent as ACTIVE or INVITED, following the yes/no choice in Main.
                 payload.AppendLine("         \"status\" : \"" + (string)invitee.Status + "\"");
@@ -215,10 +216,10 @@ namespace BulkAddSenders
                 //payload content
                 var payload = new StringBuilder();
                 payload.AppendLine("      {");
-                payload.AppendLine("         \"email\" : \"" + invitee.Email + "\",");
-                payload.AppendLine("         \"firstName\" : \"" + invitee.FirstName + "\",");
-                payload.AppendLine("         \"lastName\" : \"" + invitee.LastName + "\",");
-                payload.AppendLine("         \"company\" : \"" + invitee.Company + "\",");
+                payload.AppendLine("         \"email\" : " + JsonConvert.ToString(invitee.Email) + ",");
+                payload.AppendLine("         \"firstName\" : " + JsonConvert.ToString(invitee.FirstName) + ",");
+                payload.AppendLine("         \"lastName\" : " + JsonConvert.ToString(invitee.LastName) + ",");
+                payload.AppendLine("         \"company\" : " + JsonConvert.ToString(invitee.Company) + ",");
                 payload.AppendLine("         \"title\" : \"" + invitee.Title + "\",");
                 payload.AppendLine("         \"status\" : \"" + (string)invitee.Status + "\"");
                 payload.AppendLine("      }");
