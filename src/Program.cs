@@ -30,9 +30,8 @@ namespace BulkAddSenders
 
                 Console.Write(credential.ToString());
 
-                // Input that is not a number throws a FormatException here, which is not caught
-                // and ends the program.
-                int env = Convert.ToInt32(Console.ReadLine());
+                // Input that is not a number reads as 0 and falls back like any other number.
+                int.TryParse(Console.ReadLine(), out int env);
 
                 switch (env)
                 {
@@ -72,7 +71,7 @@ namespace BulkAddSenders
                 Console.Write(sb.ToString());
 
                 // Any choice outside 1 to 9 falls back to the first sandbox URL.
-                int env2 = Convert.ToInt32(Console.ReadLine());
+                int.TryParse(Console.ReadLine(), out int env2);
                 String url = null;
 
                 switch (env2)
