@@ -291,6 +291,9 @@ namespace BulkAddSenders
                             }
                         }
                     }
+                    // An error status ends the search as if nothing matched, rather than asking again.
+                    else
+                        break;
                 } while (totalRead < count);
             }
             return null;
