@@ -244,7 +244,6 @@ namespace BulkAddSenders
 
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             var baseAddress = new Uri(checkAccount.ApiUrl);
             var cookieContainer = new CookieContainer();
             using (var handler = new HttpClientHandler() { CookieContainer = cookieContainer })
