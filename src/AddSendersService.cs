@@ -28,7 +28,7 @@ namespace BulkAddSenders
             
             // EPPlus cells are 1-based, so the first report row and column both start at 1.
             int row = 1;
-            int inputNum = 1;
+            int column = 1;
 
 
             String result = null;
@@ -112,11 +112,11 @@ namespace BulkAddSenders
 
                                 // The report stores the raw, untrimmed CSV values, while the API
                                 // gets trimmed ones.
-                                excelWorksheet.Cells[row, inputNum].Value = arr[i];
-                                excelWorksheet.Cells[row, inputNum + 1].Value = arr[i + 1];
-                                excelWorksheet.Cells[row, inputNum + 2].Value = arr[i + 2];
-                                excelWorksheet.Cells[row, inputNum + 3].Value = result;
-                                excelWorksheet.Cells[row, inputNum + 4].Value = error;
+                                excelWorksheet.Cells[row, column].Value = arr[i];
+                                excelWorksheet.Cells[row, column + 1].Value = arr[i + 1];
+                                excelWorksheet.Cells[row, column + 2].Value = arr[i + 2];
+                                excelWorksheet.Cells[row, column + 3].Value = result;
+                                excelWorksheet.Cells[row, column + 4].Value = error;
                                 row++;
 
                             }
