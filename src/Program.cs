@@ -31,17 +31,17 @@ namespace BulkAddSenders
                 Console.Write(credential.ToString());
 
                 // Input that is not a number reads as 0 and falls back like any other number.
-                int.TryParse(Console.ReadLine(), out int env);
+                int.TryParse(Console.ReadLine(), out int credentialVal);
 
-                switch (env)
+                switch (credentialVal)
                 {
                     case 1:
-                        checkAccount.CredentialVal = env;
+                        checkAccount.CredentialVal = credentialVal;
                         Console.Write("Please input your API KEY: ");
                         checkAccount.Apikey = Console.ReadLine().Trim();
                         break;
                     case 2:
-                        checkAccount.CredentialVal = env;
+                        checkAccount.CredentialVal = credentialVal;
                         Console.Write("Please input your Login Email: ");
                         checkAccount.Username = Console.ReadLine().Trim();
                         Console.Write("Please input your Password: ");
@@ -49,8 +49,8 @@ namespace BulkAddSenders
                         break;
                     // Any other number falls back to API-key login.
                     default:
-                        env = 1;
-                        checkAccount.CredentialVal = env;
+                        credentialVal = 1;
+                        checkAccount.CredentialVal = credentialVal;
                         Console.Write("Please input your API KEY: ");
                         checkAccount.Apikey = Console.ReadLine().Trim();
                         break;
@@ -71,10 +71,10 @@ namespace BulkAddSenders
                 Console.Write(sb.ToString());
 
                 // Any choice outside 1 to 9 falls back to the first sandbox URL.
-                int.TryParse(Console.ReadLine(), out int env2);
+                int.TryParse(Console.ReadLine(), out int env);
                 String url = null;
 
-                switch (env2)
+                switch (env)
                 {
                     case 1:
                         url = "https://sandbox.esignlive.com";
